@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -115,6 +116,12 @@ namespace EnergyData.Tests
         protected string[] UploadedFiles => Directory.Exists(Uploads) ? Directory.GetFiles(Uploads) : Array.Empty<string>();
 
         protected string[] QueuedFiles => Directory.GetFiles(PluginFolder, "*.gz");
+
+        protected static string[] ReadGzipLines(string path)
+        {
+            using StreamReader reader = new(new GZipStream(File.OpenRead(path), CompressionMode.Decompress));
+            return reader.ReadToEnd().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        }
 
         protected static void WaitUntil(Func<bool> condition, int seconds = 30)
         {

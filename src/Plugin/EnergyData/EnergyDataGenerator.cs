@@ -291,9 +291,12 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
 
                 E3EnergyData anonymousTypeObject = new();
                 var E3EnergyDataRecords = csvReader.EnumerateRecords(anonymousTypeObject);
-                csvWriter.WriteHeader<E3EnergyData>();
-                csvWriter.NextRecord();
-                _csvFilteredLineCount++;
+                if (isStringReader) // the header is written once, by the main pass
+                {
+                    csvWriter.WriteHeader<E3EnergyData>();
+                    csvWriter.NextRecord();
+                    _csvFilteredLineCount++;
+                }
 
                 foreach (E3EnergyData e3 in E3EnergyDataRecords)
                 {
