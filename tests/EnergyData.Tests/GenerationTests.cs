@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Torritix.Client.Framework.Common;
 using Torritix.Genoa.Agent.Plugin.EnergyData;
 using Xunit;
@@ -11,13 +10,6 @@ namespace EnergyData.Tests
 {
     public class GenerationTests : PluginTest
     {
-        private static readonly string RawHeader = File.ReadLines(Path.Combine(RepoRoot, "stubs", "powercfg", "srum.csv")).First();
-
-        private static string Row(string appId, string userId, DateTime time)
-        {
-            return $"{appId},{userId},{time:yyyy-MM-dd:HH:mm:ss.ffff},1,1,0,0,1,Active,0,1,60000,0x3F,0,100,0,50,1,1,0,1,0,0,100,153";
-        }
-
         [Fact]
         public void Generation_QueuesTheWindowsRecordsOnceWithOneHeader()
         {
@@ -65,10 +57,7 @@ namespace EnergyData.Tests
         public void AFileLargerThanMaxUploadFileSize_IsSplitIntoPartsThatEachStartWithTheHeader()
         {
             string csv = Path.Combine(DataFolder, "large.csv");
-            string[] records = Enumerable.Range(0, 20000)
-                .Select(i => "TAG," + Row(Convert.ToHexString(RandomNumberGenerator.GetBytes(64)), "user", DateTime.UtcNow))
-                .ToArray();
-            File.WriteAllLines(csv, records.Prepend("ServiceTag," + RawHeader));
+            string[] records = WriteFilteredCsv(csv, 20000);
             E3DataFile file = new(csv, DateTime.UtcNow, records.Length + 1);
             Assert.True(file.SizeInBytes > 1024 * 1024);
 

@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Torritix.Client.Framework.Common;
@@ -25,6 +26,7 @@ namespace EnergyData.Tests
     {
         protected const string PowerEventId = "{0C8444C4-22DF-4C24-86DE-0198B828DEEF}";
         protected static readonly string RepoRoot = FindRepoRoot();
+        protected static readonly string RawHeader = File.ReadLines(Path.Combine(RepoRoot, "stubs", "powercfg", "srum.csv")).First();
         private static readonly string OriginalPath = Environment.GetEnvironmentVariable("PATH");
 
         protected readonly string DataFolder;
@@ -116,6 +118,22 @@ namespace EnergyData.Tests
         protected string[] UploadedFiles => Directory.Exists(Uploads) ? Directory.GetFiles(Uploads) : Array.Empty<string>();
 
         protected string[] QueuedFiles => Directory.GetFiles(PluginFolder, "*.gz");
+
+        /// <summary>A record in powercfg's format.</summary>
+        protected static string Row(string appId, string userId, DateTime time)
+        {
+            return $"{appId},{userId},{time:yyyy-MM-dd:HH:mm:ss.ffff},1,1,0,0,1,Active,0,1,60000,0x3F,0,100,0,50,1,1,0,1,0,0,100,153";
+        }
+
+        /// <summary>A filtered CSV of records whose app ids are random, so that it hardly compresses.</summary>
+        protected static string[] WriteFilteredCsv(string path, int count)
+        {
+            string[] records = Enumerable.Range(0, count)
+                .Select(i => "TAG," + Row(Convert.ToHexString(RandomNumberGenerator.GetBytes(64)), "user", DateTime.UtcNow))
+                .ToArray();
+            File.WriteAllLines(path, records.Prepend("ServiceTag," + RawHeader));
+            return records;
+        }
 
         protected static string[] ReadGzipLines(string path)
         {
