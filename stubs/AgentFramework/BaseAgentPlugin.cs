@@ -27,9 +27,9 @@ namespace Torritix.Genoa.Agent.Plugin.Common
         protected AutoResetEvent WakeUpEvent { get; } = new(false);
 
         /// <summary>
-        /// Milliseconds the worker waits between two OnPluginProcess calls; -1 waits for WakeUpEvent alone.
+        /// Milliseconds the worker waits between two OnPluginProcess calls; -1, the default, waits for WakeUpEvent alone.
         /// </summary>
-        protected int ThreadSleepTime { get; set; } = 60000;
+        protected int ThreadSleepTime { get; set; } = -1;
 
         protected abstract string PluginDescription { get; }
 
