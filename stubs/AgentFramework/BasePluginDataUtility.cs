@@ -23,8 +23,9 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Utilities
         protected BasePluginDataUtility(IAgent agent, ILog log)
         {
             _cacheFile = Path.Combine(agent.AgentDataDirectory, PluginCacheIdentifier + ".json");
-            _data = File.Exists(_cacheFile) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(_cacheFile)) : new T();
-            log.Debug($"Plugin cache {_cacheFile} {(File.Exists(_cacheFile) ? "loaded" : "not found, starting empty")}");
+            bool found = File.Exists(_cacheFile);
+            _data = found ? JsonConvert.DeserializeObject<T>(File.ReadAllText(_cacheFile)) : new T();
+            log.Debug($"Plugin cache {_cacheFile} {(found ? "loaded" : "not found, starting empty")}");
         }
 
         protected abstract string PluginCacheIdentifier { get; }

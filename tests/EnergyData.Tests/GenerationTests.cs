@@ -13,7 +13,8 @@ namespace EnergyData.Tests
         [Fact]
         public void Generation_QueuesTheWindowsRecordsOnceWithOneHeader()
         {
-            DateTime now = DateTime.UtcNow.Date.AddHours(DateTime.UtcNow.Hour).AddMinutes(DateTime.UtcNow.Minute);
+            DateTime utcNow = DateTime.UtcNow;
+            DateTime now = utcNow.AddTicks(-(utcNow.Ticks % TimeSpan.TicksPerMinute));
             EnergyDataManagerDataUtility cache = new(Agent, new Log(DataFolder, "TEST"));
             cache.UpdatePluginData(data => { data.HighWaterMark = now.AddDays(-1); data.LastCapturedRecordTime = now.AddHours(-2); });
             cache.SecureSavePluginCache();

@@ -102,6 +102,7 @@ namespace EnergyData.Tests
         protected void StartService()
         {
             string url = Environment.GetEnvironmentVariable("GENOA_SERVICE_URL");
+            Uri uri = new(url);
             _service = Process.Start(new ProcessStartInfo("dotnet", $"GenoaService.dll --urls {url} --uploads \"{Uploads}\"")
             {
                 WorkingDirectory = AppContext.BaseDirectory,
@@ -110,7 +111,7 @@ namespace EnergyData.Tests
             WaitUntil(() =>
             {
                 using TcpClient client = new();
-                try { client.Connect(new Uri(url).Host, new Uri(url).Port); return true; }
+                try { client.Connect(uri.Host, uri.Port); return true; }
                 catch (SocketException) { return false; }
             });
         }
