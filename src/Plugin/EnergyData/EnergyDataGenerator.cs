@@ -121,7 +121,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             // is still writing to the csv file while below method is executed, csv reader is closing the stream when it reaches the last record
             // so exception is thrown and streamwriter does not flush its last record
 
-            DateTime adjustedCollectionEndTime = collectionEndTime.AddSeconds(-600);
+            DateTime adjustedCollectionEndTime = collectionEndTime.AddSeconds(-E3RecordSkipPeriodSeconds);
 
             DateTime maxcsvTimestamp = new(1970, 1, 1);
             _parsingFailedLineCount = 0;
