@@ -20,7 +20,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
         private readonly Func<ILog> _logCtx;
         public readonly CancellationToken cancellationToken;
 
-        private readonly IRunConsoleProcess RunConsoleProcess;
+        private readonly IRunConsoleProcess _runConsoleProcess;
 
         public const int E3RecordSkipPeriodSeconds = 600;
 
@@ -34,9 +34,9 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             }
         }
 
-        private readonly string tempworkingFolder = "";
+        private readonly string _tempWorkingFolder = "";
 
-        private int _HeaderRowColumnCount;
+        private int _headerRowColumnCount;
 
         public EnergyDataGenerator(
             Func<ILog> logCtx,
@@ -57,8 +57,8 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                 throw new ArgumentNullException("logCtx", "The run console service object was null.");
 
             this._logCtx = logCtx;
-            tempworkingFolder = energyDataFilePath;
-            RunConsoleProcess = runConsoleProcess;
+            _tempWorkingFolder = energyDataFilePath;
+            _runConsoleProcess = runConsoleProcess;
             this.cancellationToken = externalCancellationToken;
         }
 
@@ -66,9 +66,9 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
         /// Get the energyData PPB with collection time, E3 has records which has timestamp in a file,  
         /// We are filtering records between collection start time and end time
         /// </summary>
-        /// <param name="LatestCollectedTimestamp">start request for energydata from this</param>
+        /// <param name="latestCollectedTimestamp">start request for energydata from this</param>
         /// <returns></returns>
-        public E3DataFile GenerateE3EnergyData(DateTime LatestCollectedTimestamp, string outputfilename)
+        public E3DataFile GenerateE3EnergyData(DateTime latestCollectedTimestamp, string outputFileName)
         {
             Log.Trace("GenerateE3EnergyData Start");
             E3DataFile e3DataFile = null;
@@ -76,11 +76,11 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                string outputFilePath = Path.Combine(tempworkingFolder, outputfilename);
+                string outputFilePath = Path.Combine(_tempWorkingFolder, outputFileName);
                 if (RunProcessAndGenerateE3Data(outputFilePath, out DateTime processEndTime))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    e3DataFile = ProcessAndFilterEnergyData(outputFilePath, LatestCollectedTimestamp, processEndTime);
+                    e3DataFile = ProcessAndFilterEnergyData(outputFilePath, latestCollectedTimestamp, processEndTime);
                     cancellationToken.ThrowIfCancellationRequested();
                     if (e3DataFile != null)
                     {
@@ -107,12 +107,12 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
         /// get the required records from raw ppb file and store it into a file 
         /// </summary>
         /// <param name="csvE3File"> raw data file to process</param>
-        /// <param name="colletionStarTime">start time in utc</param>
+        /// <param name="collectionStartTime">start time in utc</param>
         /// <param name="collectionEndTime">end time in utc</param>
         /// <returns></returns>
-        private E3DataFile ProcessAndFilterEnergyData(string csvE3File, DateTime colletionStarTime, DateTime collectionEndTime)
+        private E3DataFile ProcessAndFilterEnergyData(string csvE3File, DateTime collectionStartTime, DateTime collectionEndTime)
         {
-            // Note:   (1)colletionStarTime and collectionEndTime are in UTC
+            // Note:   (1)collectionStartTime and collectionEndTime are in UTC
             //         (2)Raw e3 PPB has UTC time stamp
 
             E3DataFile e3DataFile = null;
@@ -123,7 +123,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
 
             DateTime adjustedCollectionEndTime = collectionEndTime.AddSeconds(-E3RecordSkipPeriodSeconds);
 
-            DateTime maxcsvTimestamp = new(1970, 1, 1);
+            DateTime maxCsvTimestamp = new(1970, 1, 1);
             _parsingFailedLineCount = 0;
             _csvFilteredLineCount = 0;
              
@@ -131,7 +131,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             Dictionary<string, int> parsingErrors = new();
             List<E3EnergyDataBadRecords> badRecords = new();
             
-            string filteredFilePath = Path.Combine(tempworkingFolder, Guid.NewGuid().ToString("B").ToUpper() + ".csv");
+            string filteredFilePath = Path.Combine(_tempWorkingFolder, Guid.NewGuid().ToString("B").ToUpper() + ".csv");
 
             bool filteredRowsPresent = false;
 
@@ -143,7 +143,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                 ReadingExceptionOccurred = exception =>
                 {
                     _parsingFailedLineCount++;
-                    int? extraColumnCnt = exception.Exception?.Context?.Parser?.Count - _HeaderRowColumnCount;
+                    int? extraColumnCnt = exception.Exception?.Context?.Parser?.Count - _headerRowColumnCount;
                     if (extraColumnCnt > 0)
                     {
                         // handle when comma values are present in "UserId" field (which is expected to be escaped)
@@ -177,7 +177,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                 {
                     filteredFileStreamWriter = null; // Ownership of the stream has been transferred and StreamWriter will be disposed when CsvWriter is disposed
 
-                    CSVParsing(colletionStarTime, adjustedCollectionEndTime, ref maxcsvTimestamp, badRecords, ref filteredRowsPresent, 
+                    CSVParsing(collectionStartTime, adjustedCollectionEndTime, ref maxCsvTimestamp, badRecords, ref filteredRowsPresent, 
                         config, serviceTag, ref readerStream, csvWriter);
                 }
             }
@@ -218,7 +218,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             {
                 try
                 {
-                    e3DataFile = new(filteredFilePath, maxcsvTimestamp, _csvFilteredLineCount, Log);
+                    e3DataFile = new(filteredFilePath, maxCsvTimestamp, _csvFilteredLineCount, Log);
                 }
                 catch (Exception ex)
                 {
@@ -228,7 +228,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             }
             else
             {
-                Log.Info($"{nameof(ProcessAndFilterEnergyData)} all the records in the file are allready uploaded so no data to upload. Start Time: {colletionStarTime} and End Time: {adjustedCollectionEndTime}");
+                Log.Info($"{nameof(ProcessAndFilterEnergyData)} all the records in the file are allready uploaded so no data to upload. Start Time: {collectionStartTime} and End Time: {adjustedCollectionEndTime}");
                 e3DataFile = null;
             }
 
@@ -251,9 +251,9 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
         /// <summary>
         /// Read the E3 data/PPB file placed in temp working folder and write the filtered data on temp working folder
         /// </summary>
-        /// <param name="colletionStarTime"></param>
+        /// <param name="collectionStartTime"></param>
         /// <param name="adjustedCollectionEndTime"></param>
-        /// <param name="maxcsvTimestamp"></param>
+        /// <param name="maxCsvTimestamp"></param>
         /// <param name="badRecords"></param>
         /// <param name="filteredRowsPresent"></param>
         /// <param name="config"></param>
@@ -261,9 +261,9 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
         /// <param name="readerStream"></param>
         /// <param name="csvWriter"></param>
         private void CSVParsing(
-            DateTime colletionStarTime,
+            DateTime collectionStartTime,
             DateTime adjustedCollectionEndTime,
-            ref DateTime maxcsvTimestamp,
+            ref DateTime maxCsvTimestamp,
             List<E3EnergyDataBadRecords> badRecords,
             ref bool filteredRowsPresent,
             CsvConfiguration config,
@@ -276,35 +276,35 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             {
                 // First/ main csv reading doesn't have line breaks i.e.  _parsingFailedLineCount wont be incremented
                 // saving the bool in local variable because readerStream will be released in following statements
-                bool isStringReader = !readerStream.GetType().Equals(typeof(StringReader));
+                bool isMainPass = !readerStream.GetType().Equals(typeof(StringReader));
 
                 readerStream = null; // Ownership of the stream has been transferred to the _csvReader and StreamReader will be disposed when _csvReader is disposed
 
                 string headerRecord = "";
-                if (isStringReader)
+                if (isMainPass)
                 {
                     csvReader.Read();
                     csvReader.ReadHeader();
-                    _HeaderRowColumnCount = csvReader.HeaderRecord!.Length;
+                    _headerRowColumnCount = csvReader.HeaderRecord!.Length;
                     headerRecord = csvReader.Parser.RawRecord;
                 }
 
-                E3EnergyData anonymousTypeObject = new();
-                var E3EnergyDataRecords = csvReader.EnumerateRecords(anonymousTypeObject);
-                if (isStringReader) // the header is written once, by the main pass
+                E3EnergyData reusedRecord = new();
+                var e3EnergyDataRecords = csvReader.EnumerateRecords(reusedRecord);
+                if (isMainPass) // the header is written once, by the main pass
                 {
                     csvWriter.WriteHeader<E3EnergyData>();
                     csvWriter.NextRecord();
                     _csvFilteredLineCount++;
                 }
 
-                foreach (E3EnergyData e3 in E3EnergyDataRecords)
+                foreach (E3EnergyData e3 in e3EnergyDataRecords)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     if (e3 != null)
                     {
                         e3.TimeStamp = DateTime.SpecifyKind(e3.TimeStamp, DateTimeKind.Utc);
-                        if (e3.TimeStamp.CompareTo(colletionStarTime) > 0 && e3.TimeStamp.CompareTo(adjustedCollectionEndTime) <= 0)
+                        if (e3.TimeStamp.CompareTo(collectionStartTime) > 0 && e3.TimeStamp.CompareTo(adjustedCollectionEndTime) <= 0)
                         {
                             _csvFilteredLineCount++;
 
@@ -320,10 +320,10 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
 
                             // Note: handling Local?  Utc? Timezonebias at handler, EDGI knows this file is in utc and provide values in 
                             // dedicated fields, here we just write all values in same file
-                            if (maxcsvTimestamp < e3.TimeStamp)
+                            if (maxCsvTimestamp < e3.TimeStamp)
                             {
                                 //not bothering about cancellation, only this assignment statement is there under work
-                                maxcsvTimestamp = e3.TimeStamp;
+                                maxCsvTimestamp = e3.TimeStamp;
                             }
                         }
                     }
@@ -334,7 +334,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                     }
                 }
 
-                if (badRecords.Count > 0 && isStringReader)
+                if (badRecords.Count > 0 && isMainPass)
                 {
                     var sb = new System.Text.StringBuilder();
                     sb.Append(headerRecord);
@@ -352,7 +352,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
 
                     try
                     {
-                        CSVParsing(colletionStarTime, adjustedCollectionEndTime, ref maxcsvTimestamp, tempBadRecords,
+                        CSVParsing(collectionStartTime, adjustedCollectionEndTime, ref maxCsvTimestamp, tempBadRecords,
                             ref filteredRowsPresent, config, serviceTag, ref readerStringStream, csvWriter);
                         // as parsing is successful remove expected bad records
                         _parsingFailedLineCount = _parsingFailedLineCount - badRecords.Count;
@@ -384,7 +384,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                RunConsoleProcessResult result = RunConsoleProcess.RunCommand("powercfg.exe",
+                RunConsoleProcessResult result = _runConsoleProcess.RunCommand("powercfg.exe",
                                                     "/SRUMUTIL " + " /OUTPUT \"" + outE3DataFile + "\" /CSV",
                                                     cancellationToken).GetAwaiter().GetResult();
                 if (result.ExitCode != 0)
