@@ -104,25 +104,25 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             return e3File;
         }
 
-        public List<E3DataFile> GetSplitE3DataFiles(long maxSizeinMB)
+        public List<E3DataFile> GetSplitE3DataFiles(long maxSizeInMB)
         {
-            if (maxSizeinMB <= 0)
+            if (maxSizeInMB <= 0)
             {
                 // do not think this case should be hit, it should throw exception while creating  the plugin   
-                throw new Exception($"{nameof(GetSplitE3DataFiles)}  invalid splie size: {maxSizeinMB}");
+                throw new Exception($"{nameof(GetSplitE3DataFiles)}  invalid splie size: {maxSizeInMB}");
             }
-            long maxSizeInBytes = maxSizeinMB * 1024 * 1024;
-            int numberOfFilesToSpilit = (int)Math.Ceiling(Convert.ToDouble((SizeInBytes * 1.0) / maxSizeInBytes));
+            long maxSizeInBytes = maxSizeInMB * 1024 * 1024;
+            int numberOfFilesToSplit = (int)Math.Ceiling(SizeInBytes * 1.0 / maxSizeInBytes);
 
             List<E3DataFile> e3DataFiles = new();
-            if (numberOfFilesToSpilit <= 1)
+            if (numberOfFilesToSplit <= 1)
             {
                 e3DataFiles.Add(this);
                 return e3DataFiles;
             }
-            numberOfFilesToSpilit = numberOfFilesToSpilit + 1; // just to be safe when writing no. of lines
-            log?.Trace($"{nameof(GetSplitE3DataFiles)} number of files to spilit {numberOfFilesToSpilit}");
-            long maxLinesInEachFile = NoOfLines / numberOfFilesToSpilit;
+            numberOfFilesToSplit = numberOfFilesToSplit + 1; // just to be safe when writing no. of lines
+            log?.Trace($"{nameof(GetSplitE3DataFiles)} number of files to spilit {numberOfFilesToSplit}");
+            long maxLinesInEachFile = NoOfLines / numberOfFilesToSplit;
 
             int fileNumber = 1;
             long writtenLinesToCsv = 0;
@@ -199,9 +199,9 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                             latestCollectedTimestamp = new(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                             writtenLinesToCsv = 0;
                             parsingFailedLineCount = 0;
-                            if (fileNumber == numberOfFilesToSpilit)
+                            if (fileNumber == numberOfFilesToSplit)
                             {
-                                maxLinesInEachFile = maxLinesInEachFile + (NoOfLines % numberOfFilesToSpilit);
+                                maxLinesInEachFile = maxLinesInEachFile + (NoOfLines % numberOfFilesToSplit);
                             }
                         }
                     }
