@@ -12,11 +12,11 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
         private readonly int ExtraColumnCount;
         private readonly string RawRecord;
 
-        public E3EnergyDataBadRecords(int rIndex, int extraColumnCount, string rawRecord)
+        public E3EnergyDataBadRecords(int rowIndex, int extraColumnCount, string rawRecord)
         {
             ExtraColumnCount = extraColumnCount;
             RawRecord = rawRecord;
-            RowIndex = rIndex;
+            RowIndex = rowIndex;
         }
         public string CorrectBadRecords()
         {
