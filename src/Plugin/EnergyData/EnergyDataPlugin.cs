@@ -848,7 +848,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
 
             if (_energyDataPolicy.Enabled && _isE3DataAvailableOnDevice)
             {
-                TrimDataCallback trimDataCallback = new TrimDataCallback(EngergyDataQueueTrimDataCallback);
+                TrimDataCallback trimDataCallback = new TrimDataCallback(EnergyDataQueueTrimDataCallback);
                 GeneratePayloadCallback generatePayloadCallback = new GeneratePayloadCallback(EnergyDataQueueAggregateCallback);
                 HandlePayloadCallback handlePayloadCallback = new HandlePayloadCallback(EnergyDataQueueHandlePayloadCallback);
 
@@ -870,7 +870,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
         /// <param name="rawDataList">Raw data list</param>
         /// <param name="queueSize">Queue size</param>
         /// <returns>True on success; otherwise false</returns>
-        private bool EngergyDataQueueTrimDataCallback(List<GenoaRecord> rawDataList, Watermark queueSize)
+        private bool EnergyDataQueueTrimDataCallback(List<GenoaRecord> rawDataList, Watermark queueSize)
         {
             // Sorting based on timestamp descending
             rawDataList.Sort((x, y) => y.CreatedTimeStamp.CompareTo(x.CreatedTimeStamp));
@@ -1008,7 +1008,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                 energyDataMgrDataUtility.UpdatePluginData(managerData =>
                 {
                     // Find the most recent new record - this record will be the lastest one for the next batch window
-                    var LatestRecordUploaded = aggregatedPayload.AggregatedRecords
+                    var latestRecordUploaded = aggregatedPayload.AggregatedRecords
                                                .Select(r => E3DataFile.GetE3DataFile(r.Payload))
                                                .Where(x => x != null)
                                                .Select(x => x.LatestRecordTime)
@@ -1016,9 +1016,9 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                                                .ToList()
                                                .FirstOrDefault();
 
-                    if (LatestRecordUploaded > energyDataMgrDataUtility.ReadPluginData(cache => cache.LastestUploadedRecordTime))
+                    if (latestRecordUploaded > energyDataMgrDataUtility.ReadPluginData(cache => cache.LastestUploadedRecordTime))
                     {
-                        energyDataMgrDataUtility.UpdatePluginData(cache => cache.LastestUploadedRecordTime = LatestRecordUploaded);
+                        energyDataMgrDataUtility.UpdatePluginData(cache => cache.LastestUploadedRecordTime = latestRecordUploaded);
                     }
                 });
 
