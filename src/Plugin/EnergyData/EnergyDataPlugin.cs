@@ -1013,7 +1013,6 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                                                .Where(x => x != null)
                                                .Select(x => x.LatestRecordTime)
                                                .OrderByDescending(x => x)
-                                               .ToList()
                                                .FirstOrDefault();
 
                     if (latestRecordUploaded > energyDataMgrDataUtility.ReadPluginData(cache => cache.LastestUploadedRecordTime))
@@ -1041,12 +1040,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
         {
             try
             {
-                energyDataMgrDataUtility.UpdatePluginData(managerData =>
-                {
-                    var highWaterMark = managerData.LastCapturedRecordTime;
-
-                    managerData.HighWaterMark = highWaterMark;
-                });
+                energyDataMgrDataUtility.UpdatePluginData(managerData => managerData.HighWaterMark = managerData.LastCapturedRecordTime);
             }
             catch (Exception ex)
             {
