@@ -63,7 +63,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                 throw new Exception("Error in generating energy data, missing data file");
             }
 
-            string gzipFilteredCSVFile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filteredCSVFile), System.IO.Path.GetFileNameWithoutExtension(filteredCSVFile) + ".gz");
+            string gzipFilteredCSVFile = Path.Combine(Path.GetDirectoryName(filteredCSVFile), Path.GetFileNameWithoutExtension(filteredCSVFile) + ".gz");
 
             GzipUtility.CompressFile(filteredCSVFile, gzipFilteredCSVFile);
 
@@ -77,7 +77,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
 
             NoOfLines = csvFilteredLineCount;
             LatestRecordTime = maxCSVTimestamp;
-            RecordTimeBias = Convert.ToInt32(System.TimeZoneInfo.Local.GetUtcOffset(LatestRecordTime).TotalMinutes);
+            RecordTimeBias = Convert.ToInt32(TimeZoneInfo.Local.GetUtcOffset(LatestRecordTime).TotalMinutes);
 
             RecordTimeBias *= -1;
 
@@ -134,7 +134,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             string originalGzipFileName = Path.GetFileNameWithoutExtension(StorageObjectName);
             string originalDecompressedFileName = Path.Combine(splitWorkingFolder, originalGzipFileName + "-org.csv");
 
-            string csvFileName = System.IO.Path.Combine(splitWorkingFolder, originalGzipFileName + "-" + fileNumber.ToString() + ".csv");
+            string csvFileName = Path.Combine(splitWorkingFolder, originalGzipFileName + "-" + fileNumber.ToString() + ".csv");
 
             GzipUtility.DecompressFile(StorageObjectName, originalDecompressedFileName);
 
@@ -190,7 +190,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                             e3DataFiles.Add(e3DataFile);
                             File.Delete(csvFileName);
                             fileNumber++;
-                            csvFileName = System.IO.Path.Combine(splitWorkingFolder, originalGzipFileName + "-" + fileNumber.ToString() + ".csv");
+                            csvFileName = Path.Combine(splitWorkingFolder, originalGzipFileName + "-" + fileNumber.ToString() + ".csv");
                             writer = new StreamWriter(csvFileName);
                             if (!string.IsNullOrEmpty(rawRecord))
                             {
