@@ -42,7 +42,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             Func<ILog> logCtx,
             IRunConsoleProcess runConsoleProcess,
             string energyDataFilePath,
-            System.Threading.CancellationToken externalCancellationToken)
+            CancellationToken externalCancellationToken)
         {
             if (logCtx == null)
                 throw new ArgumentNullException("logCtx", "The lambda was null.");
@@ -336,7 +336,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
 
                 if (badRecords.Count > 0 && isMainPass)
                 {
-                    var sb = new System.Text.StringBuilder();
+                    var sb = new StringBuilder();
                     sb.Append(headerRecord);
                     foreach (var badRecord in badRecords)
                     {
@@ -393,7 +393,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                 }
                 else
                 {
-                    Log.Trace("E3Data generated successfully" + " exit code: " + result.ExitCode);
+                    Log.Trace("E3Data generated successfully exit code: " + result.ExitCode);
                     processEndTime = result.ProcessEndTime;
                     var fileInfo = new FileInfo(outE3DataFile);
                     if (fileInfo.Length > 0)
@@ -403,7 +403,7 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
                     else
                     {
                         Log.Trace("RunProcessAndGenerateE3Data E3data File: " + outE3DataFile);
-                        Log.Error("RunProcessAndGenerateE3Data " + "E3Data File is empty");
+                        Log.Error("RunProcessAndGenerateE3Data E3Data File is empty");
                     }
                 }
             }
