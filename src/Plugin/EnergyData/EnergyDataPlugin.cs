@@ -118,15 +118,15 @@ namespace Torritix.Genoa.Agent.Plugin.EnergyData
             _triggerDataGeneration = true;
             _isE3DataAvailableOnDevice = false;
 
-            var model = SystemInfo.GetCurrentChassisType();
+            var chassisType = SystemInfo.GetCurrentChassisType();
 
-            if (e3SupportedChassisTypes.Contains(model))
+            if (e3SupportedChassisTypes.Contains(chassisType))
             {
                 _isE3DataAvailableOnDevice = true;
             }
             else
             {
-                Log?.Warning($"{nameof(EnergyDataPlugin)} The device of chassis type {model}" +
+                Log?.Warning($"{nameof(EnergyDataPlugin)} The device of chassis type {chassisType}" +
                              $" does not support E3 data. The plugin {nameof(EnergyDataPlugin)} will be disabled.");
             }
 
